@@ -61,6 +61,29 @@ internal sealed class Ponte : IDisposable
         return resp["data"];
     }
 
+    // Lê o hello e abre a sessão TEF.
+    public JsonNode Inicia()
+    {
+        Hello();
+        return Data("init", new { ip = "127.0.0.1", porta = 60906, estabelecimento = "Mercado Teste", loja = "07", terminal = "PDV07" });
+    }
+
+    // Responde cada passo da coleta com as informações dadas ({} quando null), até o resultado.
+    public JsonNode Responde(params string[] informacoes)
+    {
+        JsonNode r = null;
+        foreach (var info in informacoes)
+            r = Data("responder", info == null ? new { } : new { informacao = info });
+        return r;
+    }
+
+    public string TudoAteSair()
+    {
+        var t = _proc.StandardOutput.ReadToEndAsync();
+        if (!t.Wait(Espera)) throw new TimeoutException("O tef-bridge não terminou a saída.");
+        return t.Result;
+    }
+
     public int Sai()
     {
         _proc.StandardInput.Close();

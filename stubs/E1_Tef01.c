@@ -381,9 +381,7 @@ static bool aceita(const char *info)
         return true;
     case ETAPA_PARCELAS:
         op.parcelas = so_digitos(info) && strlen(info) <= 2 ? atoi(info) : 0;
-        if (op.parcelas >= 2 && op.parcelas <= 12) return true;
-        op.parcelas = 0;
-        return false;
+        return op.parcelas >= 2 && op.parcelas <= 12;
     case ETAPA_CARTAO:
         return op.cartao_lido = true;
     case ETAPA_QRCODE:

@@ -220,8 +220,7 @@ namespace TefBridge
         private static bool Abortou(string r)
         {
             r = (r ?? "").Trim().ToLowerInvariant();
-            // "9" also counts as abort, so a numbered option 9 can never be picked in Coleta.
-            return r == "a" || r == "abortar" || r == "9";
+            return r == "a" || r == "abortar";
         }
 
         /// <summary>

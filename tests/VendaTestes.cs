@@ -105,13 +105,14 @@ public class VendaTestes
     public void VendaPeloMenu()
     {
         using var p = new Ponte(args: "--teste");
-        // Padrões da conexão, crédito, valor, PARCELADO, 4 parcelas, cartão, ENTER confirma, sair.
-        p.Escreve("\n\n\n1\n12345\n2\n4\n\n\n0");
+        // Padrões da conexão, crédito, valor, PARCELADO, 9 parcelas (9 não aborta), cartão, ENTER confirma, sair.
+        p.Escreve("\n\n\n1\n12345\n2\n9\n\n\n0");
         var saida = p.TudoAteSair();
         Assert.Contains("Conectado:", saida);
         Assert.Contains("VIA DA LOJA", saida);
         Assert.Contains("VIA DO CLIENTE", saida);
         Assert.Contains("VALOR R$ 123,45", saida);
+        Assert.Contains("PARCELAS 9", saida);
         Assert.Contains("CONFIRMADA:", saida);
         Assert.Equal(0, p.Sai());
     }

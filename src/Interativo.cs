@@ -73,10 +73,9 @@ namespace TefBridge
                         case "7": Mostra(Program.Dispatch("recuperar", new JObject())); break;
                         case "9": Console.WriteLine(Program.Dispatch("status", new JObject()).ToString()); break;
                         case "0":
-                            JObject fin;
                             // Exits with 0 even when finalizing fails, because Executa's result is
                             // ignored here.
-                            Executa("Encerrando sessão TEF...", () => Program.Dispatch("finalizar", new JObject()), out fin);
+                            Executa("Encerrando sessão TEF...", () => Program.Dispatch("finalizar", new JObject()), out _);
                             Console.WriteLine("Até mais!");
                             return 0;
                         default: Console.WriteLine("Opção inválida."); break;
